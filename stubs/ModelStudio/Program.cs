@@ -1,0 +1,2 @@
+// Stand-in for the 3D-model generation service (no AI; see Server.cs).
+ModelStudio.Server.Create(args).Run();
