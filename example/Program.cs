@@ -137,7 +137,11 @@ public static class Host
             if (input.lines.TryTake(out var line, 5))
             {
                 Console.WriteLine("> " + line);
-                if (!Execute(window, line)) break;
+                try { if (!Execute(window, line)) break; }
+                catch (Exception e) when (e is FormatException or ArgumentException or InvalidCastException or IndexOutOfRangeException)
+                {
+                    Console.WriteLine("cannot do that: " + e.Message);
+                }
             }
             else if (input.lines.IsCompleted) break;
         }

@@ -52,6 +52,6 @@ public class AuthAPI
             }
             onError("Login failed: " + response);
             return null;
-        });
+        }, error => onError("Login failed: " + error));
     }
 }

@@ -34,7 +34,7 @@ namespace GLTFast
                 meshes = model.LogicalMeshes.Select(ToMesh).ToArray();
                 materials = model.LogicalMaterials.Select(m =>
                 {
-                    var colour = m.FindChannel("BaseColor")?.Parameter ?? System.Numerics.Vector4.One;
+                    var colour = m.FindChannel("BaseColor")?.Color ?? System.Numerics.Vector4.One;
                     return new Material(Shader.Find("glTF/PbrMetallicRoughness")) { name = m.Name, color = new Color(colour.X, colour.Y, colour.Z, colour.W) };
                 }).ToArray();
                 return Task.FromResult(true);
