@@ -86,7 +86,8 @@ public class CreateModelPage : IValnevoPage
                 (error) =>
                 {
                     Debug.LogError("Error getting pending jobs for mesh: " + error);
-                }
+                },
+                "pending"
             );
         }
 
@@ -174,6 +175,15 @@ public class CreateModelPage : IValnevoPage
                     var tex = new Texture2D(2, 2);
                     tex.LoadImage(File.ReadAllBytes(path));
                     inputImage.image = tex;
+                    // As on the image page: the upload becomes a new project's image, which the
+                    // meshes are then made from.
+                    EditorCoroutineUtility.StartCoroutineOwnerless(ImageAPI.UploadImage(tex, "image/png", (response) =>
+                    {
+                        state.CachedProjectId = response.project_id;
+                        state.CachedProjectName = response.project_name;
+                        state.CachedImageId = response.id;
+                        state.CachedImageUrl = response.url;
+                    }, (error) => Debug.LogError("Error uploading image: " + error)));
                 }
             };
             optionsContainer.Add(newImage);

@@ -75,8 +75,8 @@ public class ProgressBar : VisualElement
 
     public void SwitchToLoading()
     {
-        // Assumes SwitchToFailed ran first, since _errorLabel is only created there.
-        _errorLabel.style.display = DisplayStyle.None;
+        // _errorLabel exists only once SwitchToFailed has run; until then there is none to hide.
+        if (_errorLabel != null) _errorLabel.style.display = DisplayStyle.None;
         _progressContainer.style.display = DisplayStyle.Flex;
         _pendingJobsLabel.style.display = DisplayStyle.Flex;
         _updateJob.Resume();

@@ -104,7 +104,7 @@ namespace UnityEditor
 
         public void Render(bool allowScriptableRenderPipeline, bool updatefov) { }
 
-        public Texture EndPreview() => new Texture2D(1, 1) { name = $"{drawn} seen from {camera.transform.position}" };
+        public Texture EndPreview() => new Texture2D(1, 1) { name = $"preview of {drawn}, camera at {camera.transform.position}" };
 
         public void Cleanup() { }
     }

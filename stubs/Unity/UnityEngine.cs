@@ -174,7 +174,7 @@ namespace UnityEngine
     public static class GUI
     {
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) =>
-            UIElements.IMGUIContainer.Record($"texture {image?.name}");
+            UIElements.IMGUIContainer.Record(image?.name);
     }
 
     /// <summary>Done once the work behind it has finished; completed fires in the editor tick after that.</summary>
