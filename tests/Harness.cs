@@ -81,6 +81,9 @@ public sealed class Session : IDisposable
     public bool Has(string text) => All<TextElement>().Any(t => t.text == text);
     public Button Button(string text) { Button found = null; Pump(() => (found = All<Button>().FirstOrDefault(b => b.text == text)) != null, 20); return found; }
     public T Field<T>(string label) where T : VisualElement { T found = null; Pump(() => (found = All<T>().FirstOrDefault(f => Host.Describe(f).Contains($"\"{label}\""))) != null, 20); return found; }
+    /// <summary>The showcase's tiles, and the one of the named project.</summary>
+    public IEnumerable<Button> Tiles() => All<Button>().Where(b => b.ClassListContains("project-element"));
+    public Button Tile(string name) { Button found = null; Pump(() => (found = Tiles().FirstOrDefault(t => t.Q<Label>().text == name)) != null); return found; }
     public void Click(VisualElement element) => element.SendEvent(new ClickEvent());
     public void Click(string text) => Click(Button(text));
     public string Cost() { string text = null; Pump(() => (text = All<Label>().FirstOrDefault(l => l.name == "cost-label")?.text) != null); return text; }
