@@ -84,6 +84,14 @@ public sealed class Session : IDisposable
     /// <summary>The showcase's tiles, and the one of the named project.</summary>
     public IEnumerable<Button> Tiles() => All<Button>().Where(b => b.ClassListContains("project-element"));
     public Button Tile(string name) { Button found = null; Pump(() => (found = Tiles().FirstOrDefault(t => t.Q<Label>().text == name)) != null); return found; }
+    /// <summary>Opens the named project from the showcase's Projects tab.</summary>
+    public void OpenProject(string name)
+    {
+        Click("Projects");
+        Click(Tile(name));
+        Pump(() => window.currentPage is not ShowcasePage);
+    }
+
     public void Click(VisualElement element) => element.SendEvent(new ClickEvent());
     public void Click(string text) => Click(Button(text));
     public string Cost() { string text = null; Pump(() => (text = All<Label>().FirstOrDefault(l => l.name == "cost-label")?.text) != null); return text; }

@@ -86,9 +86,8 @@ public class WindowTests
         s.Api("POST", $"/api/mesh/{meshProject}/create", new RequestCreateMesh { project_id = meshProject, image_id = (string)s.Api("GET", $"/api/mesh/{firstMesh}")["image_id"], n_meshes = 1, quality = "low" });
         s.Open();
 
-        s.Click("Projects");
-        s.Click(s.Tile("a wooden boat"));
-        s.Pump(() => s.window.currentPage is CreateImagePage);
+        s.OpenProject("a wooden boat");
+        Assert.IsType<CreateImagePage>(s.window.currentPage);
         Assert.Equal((string)edit["image_id"], s.window.currentPage.state.CachedImageId);
 
         s.Click("Showcase");
