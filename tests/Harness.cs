@@ -25,10 +25,10 @@ public sealed class Session : IDisposable
     public Valnevo window;
 
     /// <summary>A fresh service with users demo and other, and no stored tokens; signed in as demo unless told otherwise.</summary>
-    public Session(bool signIn = true)
+    public Session(bool signIn = true, double jobSeconds = 1)
     {
         Host.OpenProject(project);
-        service = ModelStudio.Server.Create(new[] { "--urls", "http://127.0.0.1:0", "--user", "demo:secret", "--user", "other:secret", "--job-seconds", "1" });
+        service = ModelStudio.Server.Create(new[] { "--urls", "http://127.0.0.1:0", "--user", "demo:secret", "--user", "other:secret", "--job-seconds", jobSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture) });
         service.StartAsync().Wait();
         Requests.baseUrl = service.Urls.First();
         PlayerPrefs.DeleteAll();
