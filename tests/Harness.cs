@@ -96,6 +96,14 @@ public sealed class Session : IDisposable
     public void Click(string text) => Click(Button(text));
     public string Cost() { string text = null; Pump(() => (text = All<Label>().FirstOrDefault(l => l.name == "cost-label")?.text) != null); return text; }
 
+    /// <summary>Makes the change, lets the cost quotes it starts come back, and returns the cost shown.</summary>
+    public string CostAfter(Action change)
+    {
+        change();
+        Wait(0.5);
+        return Cost();
+    }
+
     /// <summary>Calls the service directly, signed in as the given user; returns the JSON answer.</summary>
     public JsonNode Api(string method, string path, object body = null, string user = "demo")
     {

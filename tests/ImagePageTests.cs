@@ -16,6 +16,7 @@ public class ImagePageTests
     {
         s.Open();
         s.Click("Image");
+        s.Wait(0.5);
         return s;
     }
 
@@ -24,12 +25,10 @@ public class ImagePageTests
     {
         using var s = ImagePage(new Session());
         s.Field<TextField>("Prompt").value = "a yellow teapot";
-        s.Field<DropdownField>("Image Model").value = "Flux Kontext";
-        s.Field<DropdownField>("Image Quality").value = "Medium";
-        s.Pump(() => s.Cost() == "Cost: 4");
+        Assert.Equal("Cost: 2", s.CostAfter(() => s.Field<DropdownField>("Image Model").value = "Flux Kontext"));
+        Assert.Equal("Cost: 4", s.CostAfter(() => s.Field<DropdownField>("Image Quality").value = "Medium"));
         Pick(picture);
-        s.Click("Upload");
-        s.Pump(() => s.Cost() == "Cost: 5");
+        Assert.Equal("Cost: 5", s.CostAfter(() => s.Click("Upload")));
 
         s.Click("Create");
         s.Pump(() => s.Has("Generating image..."));
@@ -54,10 +53,7 @@ public class ImagePageTests
         using var s = ImagePage(new Session());
         var model = s.Field<DropdownField>("Image Model");
         foreach (var (name, cost) in new[] { ("Imagen 4", "Cost: 3"), ("Flux Kontext", "Cost: 2"), ("GPT 4o", "Cost: 4") })
-        {
-            model.value = name;
-            s.Pump(() => s.Cost() == cost);
-        }
+            Assert.Equal(cost, s.CostAfter(() => model.value = name));
     }
 
     [Fact]

@@ -25,6 +25,7 @@ public class ModelPageTests
         s.Open();
         s.OpenProject(name);
         s.Pump(() => Preview(s).Contains("mesh '"));
+        s.Wait(0.5);
         return s;
     }
 
@@ -37,9 +38,8 @@ public class ModelPageTests
         Assert.Equal(4, count.value);
         count.value = 0;
         Assert.Equal(1, count.value);
-        count.value = 2;
-        s.Field<DropdownField>("Mesh Quality").value = "High";
-        s.Pump(() => s.Cost() == "Cost: 16");
+        Assert.Equal("Cost: 8", s.CostAfter(() => count.value = 2));
+        Assert.Equal("Cost: 16", s.CostAfter(() => s.Field<DropdownField>("Mesh Quality").value = "High"));
 
         s.Click("Generate Mesh");
         s.Pump(() => s.Has("Generating mesh..."));
@@ -68,7 +68,8 @@ public class ModelPageTests
         var second = s.Api("POST", $"/api/mesh/{state.CachedProjectId}/create", new RequestCreateMesh { project_id = state.CachedProjectId, image_id = state.CachedImageId, n_meshes = 1, quality = "medium" });
         s.Finish((string)second["job_ids"][0]);
         s.Click(s.All<Button>().First(b => b.ClassListContains("icon-button")));
-        s.Pump(() => s.All<Button>().Count(b => b.ClassListContains("mesh-preview-button")) == 2);
+        s.Pump(() => s.All<Button>().Count(b => b.ClassListContains("mesh-preview-button")) == 2 && Preview(s).Contains(first));
+        s.Wait(0.5);
 
         s.Click(s.All<Button>().Last(b => b.ClassListContains("mesh-preview-button")));
         s.Pump(() => Preview(s).Contains((string)second["mesh_ids"][0]));
@@ -105,8 +106,7 @@ public class ModelPageTests
         Assert.True(s.Has("Textured: No"));
 
         s.Click("Texture");
-        s.Field<DropdownField>("Texture Quality").value = "Precise";
-        s.Pump(() => s.Cost() == "Cost: 10");
+        Assert.Equal("Cost: 10", s.CostAfter(() => s.Field<DropdownField>("Texture Quality").value = "Precise"));
         s.Field<TextField>("Prompt (optional)").value = "oak wood";
         s.Click("Generate Texture");
         s.Pump(() => Preview(s).Contains("material 'texture'") && s.Has("Textured: Yes"));
