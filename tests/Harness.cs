@@ -38,6 +38,10 @@ public sealed class Session : IDisposable
 
     void OnLog(string text, string stackTrace, LogType type) => log.Add(text);
 
+    /// <summary>A small PNG of the project's own, and the answer to the next file panel.</summary>
+    public static string Picture => Path.GetFullPath("Assets/Editor/src/Valnevo/Editor/Images/credits_icon.png");
+    public static void Pick(string path) => Console.SetIn(new StringReader(path + "\n"));
+
     public VisualElement root => window.rootVisualElement;
     public IPage Page<IPage>() => (IPage)window.currentPage;
 

@@ -7,11 +7,6 @@ using Xunit;
 /// <summary>Jobs 6 to 9: the Image page.</summary>
 public class ImagePageTests
 {
-    /// <summary>A small PNG of the project's own, picked at the file panel.</summary>
-    static readonly string picture = Path.GetFullPath("Assets/Editor/src/Valnevo/Editor/Images/credits_icon.png");
-
-    static void Pick(string path) => Console.SetIn(new StringReader(path + "\n"));
-
     static Session ImagePage(Session s)
     {
         s.Open();
@@ -27,7 +22,7 @@ public class ImagePageTests
         s.Field<TextField>("Prompt").value = "a yellow teapot";
         Assert.Equal("Cost: 2", s.CostAfter(() => s.Field<DropdownField>("Image Model").value = "Flux Kontext"));
         Assert.Equal("Cost: 4", s.CostAfter(() => s.Field<DropdownField>("Image Quality").value = "Medium"));
-        Pick(picture);
+        Session.Pick(Session.Picture);
         Assert.Equal("Cost: 5", s.CostAfter(() => s.Click("Upload")));
 
         s.Click("Create");
@@ -87,12 +82,12 @@ public class ImagePageTests
         using var s = ImagePage(new Session());
         string large = Path.GetTempFileName();
         File.WriteAllBytes(large, new byte[7500000]);
-        Pick(large);
+        Session.Pick(large);
         s.Click("Upload Image");
         Assert.Contains("File is larger than 7.5MB. Please select a smaller image.", s.log);
         File.Delete(large);
 
-        Pick(picture);
+        Session.Pick(Session.Picture);
         s.Click("Upload Image");
         s.Pump(() => s.window.currentPage.state.CachedProjectId != null);
         var projects = s.Api("GET", "/api/user/projects")["projects"].AsArray();

@@ -53,7 +53,7 @@ public class ModelPageTests
         using var s = ModelPage(new Session(), "a red chair", out _);
         var state = s.window.currentPage.state;
         string before = state.CachedImageId;
-        Console.SetIn(new StringReader(Path.GetFullPath("Assets/Editor/src/Valnevo/Editor/Images/credits_icon.png") + "\n"));
+        Session.Pick(Session.Picture);
         s.Click("Upload Image");
         s.Pump(() => state.CachedImageId != before);
         Assert.Equal("Uploaded image", state.CachedProjectName);
