@@ -98,6 +98,18 @@ public static class Host
                     default: Console.WriteLine("not a field"); break;
                 }
                 break;
+            case "drag":
+                var by = (words.Length > 2 ? words[2] : "").Split(' ');
+                if (by.Length != 2) throw new FormatException("drag takes N DX DY");
+                var dragged = Element();
+                var end = new Vector2(float.Parse(by[0]), float.Parse(by[1]));
+                dragged.SendEvent(new MouseDownEvent { button = 0, mousePosition = Vector2.zero });
+                dragged.SendEvent(new MouseMoveEvent { mousePosition = end });
+                dragged.SendEvent(new MouseUpEvent { mousePosition = end });
+                break;
+            case "wheel":
+                Element().SendEvent(new WheelEvent { delta = new Vector3(0, float.Parse(words.Length > 2 ? words[2] : ""), 0) });
+                break;
             case "scroll":
                 var scrollView = (ScrollView)Element();
                 scrollView.verticalScroller.value = Math.Max(0, scrollView.contentContainer.layout.height - scrollView.layout.height);
@@ -109,7 +121,7 @@ public static class Host
             case "quit":
                 return false;
             default:
-                Console.WriteLine("commands: show, click N, set N VALUE, scroll N, wait SECONDS, quit");
+                Console.WriteLine("commands: show, click N, set N VALUE, drag N DX DY, wheel N DY, scroll N, wait SECONDS, quit");
                 break;
         }
         return true;
