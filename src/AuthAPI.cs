@@ -43,6 +43,7 @@ public class AuthAPI
                     else
                     {
                         onError("Login failed: " + response);
+                        return null;
                     }
                 }
             }

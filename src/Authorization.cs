@@ -65,12 +65,12 @@ public class Authorization
     }
     
     /// <summary>
-    /// Parses a date string and stores its Unix seconds. Unparsable input throws. A kind other than
-    /// UTC is read as local time by DateTimeOffset.
+    /// Parses a date string, or a whole number of seconds from now, and stores its Unix seconds.
+    /// Other input throws. A kind other than UTC is read as local time by DateTimeOffset.
     /// </summary>
     public void StoreTokenExpiry(string expiryDate)
     {
-        DateTime expiry = DateTime.Parse(expiryDate);
+        DateTime expiry = long.TryParse(expiryDate, out long seconds) ? DateTime.Now.AddSeconds(seconds) : DateTime.Parse(expiryDate);
         long expiryTimestamp = new DateTimeOffset(expiry).ToUnixTimeSeconds();
 
         // Dates at or before 1970 are not stored, which leaves any earlier expiry in place.

@@ -344,6 +344,7 @@ public class CreateImagePage : IValnevoPage
             // Remove returns false when the entry is already gone, so repeated option rebuilds in
             // edit mode are harmless.
             imageModels.Remove("Imagen 4"); // Imagen 4 doesn't support editing yet
+            if (!imageModels.Contains(imageModelInput.value)) imageModelInput.value = imageModels[0];
         }
         imageModelInput.style.width = Length.Percent(100);
         imageModelInput.RegisterValueChangedCallback((evt) =>
@@ -584,7 +585,7 @@ public class CreateImagePage : IValnevoPage
         // has no image URL yet. A GetImageInfo reloads the whole history from the project.
         yield return ImageAPI.GenerateImage(promptTextField.value, imageModelMapping[imageModelInput.value], imageQualityInput.value, texturedImage.image, new System.Action<ResponseNewImage>((ResponseNewImage imageResponse) =>
             {
-                imageEditsResponse.chats.Add(new ItemImagePromptChat
+                imageEditsResponse?.chats.Add(new ItemImagePromptChat
                 {
                     prompt = promptTextField.value,
                     image_id = imageResponse.image_id,
@@ -609,6 +610,7 @@ public class CreateImagePage : IValnevoPage
                 state.CachedProjectName = imageResponse.project_name;
                 state.CachedImageId = imageResponse.id;
                 state.CachedImageUrl = imageResponse.url;
+                _LoadImageOptions(valnevo, root);
                 EditorCoroutineUtility.StartCoroutineOwnerless(ImageAPI.GetImagesFromProject(state.CachedProjectId, new System.Action<WSImageEditsResponse>((WSImageEditsResponse response) =>
                 {
                     imageEditsResponse = response;
@@ -635,7 +637,7 @@ public class CreateImagePage : IValnevoPage
         {
             yield return ImageAPI.EditImage(state.CachedProjectId, imageModelMapping[imageModelInput.value], imageQualityInput.value, state.CachedImageId, promptTextField.value, new System.Action<ResponseNewImage>((ResponseNewImage imageResponse) =>
                 {
-                    imageEditsResponse.chats.Add(new ItemImagePromptChat
+                    imageEditsResponse?.chats.Add(new ItemImagePromptChat
                     {
                         prompt = promptTextField.value,
                         image_id = imageResponse.image_id,
@@ -649,6 +651,8 @@ public class CreateImagePage : IValnevoPage
                     promptTextField.value = "";
                     state.CachedProjectId = imageResponse.project_id;
                     state.CachedImageId = imageResponse.image_id;
+                    // The old image's URL would stand for the new one; _LoadImage fetches its own.
+                    state.CachedImageUrl = null;
                     // The options are rebuilt after the state changes, so edit mode and its model
                     // list reflect the new image and project ids.
                     _LoadImageOptions(valnevo, root);

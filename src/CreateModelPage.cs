@@ -256,6 +256,9 @@ public class CreateModelPage : IValnevoPage
         }
         else if (currentMeshTab == "edit")
         {
+            // Until the model info has arrived there is nothing to start from; ReloadModel
+            // rebuilds the tab once it has.
+            if (meshInfo == null) return;
 
             // The slider holds level_of_detail minus 1, so levels 1..5 map to 0..4.
             // _RegenerateMesh adds the 1 back before sending.
@@ -380,6 +383,7 @@ public class CreateModelPage : IValnevoPage
                     Texture2D tex = DownloadHandlerTexture.GetContent(request);
                     inputImage.image = tex;
                 }
+                request.Dispose();
             };
             optionsContainer.Add(inputImage);
 
@@ -883,8 +887,11 @@ public class CreateModelPage : IValnevoPage
             qualityInput.value.ToLower(),
             (meshResponse) =>
             {
-                // Only the first mesh ID is tracked, even when several meshes were requested.
+                // Only the first mesh ID is tracked, even when several meshes were requested. The
+                // new mesh has no texture yet, so the old one is no longer the model's.
                 state.CachedMeshId = meshResponse.mesh_ids[0];
+                state.CachedTextureId = null;
+                state.CachedTextureUrl = null;
                 EditorCoroutineUtility.StartCoroutineOwnerless(checkForPendingJobs(valnevo, root));
                 // Clears the last job shown before switching the bar to its loading state.
                 progressBar.SetJobUpdate(null);
@@ -925,8 +932,10 @@ public class CreateModelPage : IValnevoPage
             (meshResponse) =>
             {
                 // The new mesh replaces the cached one, so later edits work on the regenerated
-                // mesh.
+                // mesh. It has no texture yet.
                 state.CachedMeshId = meshResponse.mesh_ids[0];
+                state.CachedTextureId = null;
+                state.CachedTextureUrl = null;
                 EditorCoroutineUtility.StartCoroutineOwnerless(checkForPendingJobs(valnevo, root));
             },
             (meshResponse) =>

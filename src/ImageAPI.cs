@@ -39,6 +39,7 @@ public class ImageAPI
             else
             {
                 Debug.LogError("Image generation request failed");
+                onError("Image generation request failed");
             }
 
             return null;
@@ -52,7 +53,8 @@ public class ImageAPI
         int max_pings = 120;
         int current_ping = 0;
 
-        // Without a job id there is nothing to poll, so the call ends with onError.
+        // Without a job id there is nothing to poll, so the call ends with onError; a failed or
+        // empty reply has reported its own.
         if (createImageResponse != null && !string.IsNullOrEmpty(createImageResponse.job_id))
         {
             var wait = new EditorWaitForSeconds(2f);
@@ -103,7 +105,7 @@ public class ImageAPI
             // imageResponse is null here when the image fetch returned an empty body.
             onComplete(imageResponse);
         }
-        else
+        else if (createImageResponse != null)
         {
             onError("No image ID found");
         }
@@ -139,6 +141,7 @@ public class ImageAPI
             else
             {
                 Debug.LogError("Image edit request failed");
+                onError("Image edit request failed");
             }
 
             return null;
@@ -196,7 +199,7 @@ public class ImageAPI
                 return null;
             });
         }
-        else
+        else if (createImageResponse != null)
         {
             onError("No image ID found");
         }
@@ -322,10 +325,9 @@ public class ImageAPI
             onError("Upload to S3 failed");
         });
 
-        // Stops before uploading when no presigned URL came back.
+        // Stops before uploading when no presigned URL came back; the failure was reported above.
         if (responseGeneratePresignedUrl == null)
         {
-            onError("Failed to generate presigned URL");
             yield break;
         }
 
@@ -396,7 +398,8 @@ public class ImageAPI
 
         yield return GetImage(responseNewImage.image_id, imageResponse =>
         {
-            onComplete(imageResponse);
+            // GetImage hands on null after a failure, which onError has reported.
+            if (imageResponse != null) onComplete(imageResponse);
         }, error => {
             onError("Failed to get image: " + error);
         });

@@ -11,8 +11,9 @@ using Unity.EditorCoroutines.Editor;
 public class MeshAPI
 {
     /// <summary>
-    /// Flow is create, poll the job every 2 seconds, then fetch mesh info; onComplete is always
-    /// called at the end, with null if the info request returned nothing.
+    /// Flow is create, poll the job every 2 seconds, then fetch mesh info; once the create request
+    /// has given a job, onComplete is always called at the end, with null if the info request
+    /// returned nothing. A failed create request ends with onError alone.
     /// </summary>
     public static IEnumerator GenerateMesh(string projectId, string imageId, string meshModel, int nMeshes, string quality,
         Action<ResponseCreateMesh> onCreateMesh, Action<GetMeshInfo> onComplete, Action<string> onError, int? seed = null,
@@ -30,8 +31,8 @@ public class MeshAPI
             max_polygon_count = maxPolygonCount
         };
         string jsonString = JsonUtility.ToJson(request);
-        // Stays null if the create request returned an empty body or errored, so the polling below
-        // depends on it being set.
+        // Stays null if the create request returned an empty body or errored; then there is nothing
+        // to poll.
         ResponseCreateMesh responseCreateMesh = null;
         yield return Requests.Post($"{Requests.baseUrl}/api/mesh/{projectId}/create", jsonString, true, (response) =>
         {
@@ -43,6 +44,7 @@ public class MeshAPI
             else
             {
                 Debug.LogError("Mesh creation request failed");
+                onError("Mesh creation request failed");
             }
             return null;
         },
@@ -51,6 +53,7 @@ public class MeshAPI
             Debug.LogError($"Mesh creation request failed: {error}");
             onError("Mesh creation request failed");
         });
+        if (responseCreateMesh == null) yield break;
 
         // Poll the server until the mesh creation job is complete
         EditorWaitForSeconds wait = new EditorWaitForSeconds(2);
@@ -179,6 +182,11 @@ public class MeshAPI
                 onError?.Invoke("Download asset failed");
             }
             return null;
+        },
+        (error) =>
+        {
+            Debug.LogError($"Download asset failed: {error}");
+            onError?.Invoke("Download asset failed");
         });
     }
 
@@ -262,7 +270,7 @@ public class MeshAPI
 
     /// <summary>
     /// Same create-then-poll flow as GenerateMesh, but onComplete fires only when mesh info
-    /// arrives, and an empty create response calls neither callback.
+    /// arrives.
     /// </summary>
     public static IEnumerator RegenerateMesh(string projectId, string meshId, float faceCount,
         int levelOfDetail, float surfaceThickness, Action<ResponseCreateMesh> onCreateMesh, Action<GetMeshInfo> onComplete, Action<string> onError)
@@ -284,6 +292,10 @@ public class MeshAPI
                 responseCreateMesh = JsonUtility.FromJson<ResponseCreateMesh>(response);
                 onCreateMesh(responseCreateMesh);
             }
+            else
+            {
+                onError("Regenerate mesh failed");
+            }
             return null;
         },
         (error) =>
@@ -291,6 +303,7 @@ public class MeshAPI
             Debug.LogError($"Regenerate mesh failed: {error}");
             onError("Regenerate mesh failed");
         });
+        if (responseCreateMesh == null) yield break;
 
         // Poll the server until the mesh creation job is complete
         EditorWaitForSeconds wait = new EditorWaitForSeconds(2);
@@ -377,6 +390,7 @@ public class MeshAPI
             Debug.LogError($"Create texture failed: {error}");
             onError("Create texture failed");
         });
+        if (responseCreateTexture == null) yield break;
 
         // Poll the server until the texture creation job is complete
         var wait = new EditorWaitForSeconds(2);

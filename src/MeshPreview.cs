@@ -45,6 +45,8 @@ public class MeshPreview : IMGUIContainer
 		Vector3 dir = rot * Vector3.back; // camera looks down -Z initially
 		Vector3 pos = pivot - dir * distance;
 
+		// Before a model has loaded there is no camera yet; OnEnable places it once there is.
+		if (previewUtility == null) return;
 		var cam = previewUtility.camera;
 		cam.transform.SetPositionAndRotation(pos, rot);
 		cam.clearFlags = CameraClearFlags.Skybox;
@@ -147,6 +149,7 @@ public class MeshPreview : IMGUIContainer
 		orbitAngles.y = Mathf.Clamp(orbitAngles.y + -1f * delta.y * orbitSpeed, -80f, 80f);
 		var rot = Quaternion.Euler(orbitAngles.y, orbitAngles.x, 0);
 		var camPos = pivot - rot * Vector3.back * distance;
+		if (previewUtility == null) return;
 		previewUtility.camera.transform.SetPositionAndRotation(camPos, rot);
 		// LookAt targets the origin, not the pivot, so the camera always faces the world origin.
 		previewUtility.camera.transform.LookAt(Vector3.zero);

@@ -100,8 +100,8 @@ public static class Requests
             else
             {
                 // GET requests have no upload handler, hence the null-conditional on its data
-                // length.
-                Debug.LogError($"API error: {request.error} {request.downloadHandler.text} {request.url} {request.method} {request.uploadHandler?.data.Length}");
+                // length. A file download handler gives no text, so the body is not logged.
+                Debug.LogError($"API error: {request.error} {request.url} {request.method} {request.uploadHandler?.data.Length}");
                 onError?.Invoke(request.error);
             }
         }

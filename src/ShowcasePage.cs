@@ -143,6 +143,7 @@ public class ShowcasePage : IValnevoPage
         // Both callbacks write into this list, so the items are only added to the grid after the
         // request coroutine has finished.
         List<AssetDisplay> newAssets = new List<AssetDisplay>();
+        string tab = currentTab;
 
         if (currentTab == "assets")
         {
@@ -177,6 +178,13 @@ public class ShowcasePage : IValnevoPage
                 16,
                 assetsOffset
             );
+        }
+
+        // A tab switched meanwhile has started its own list, which this page does not belong to.
+        if (tab != currentTab)
+        {
+            isLoadingMore = false;
+            yield break;
         }
 
         assets.AddRange(newAssets);
@@ -331,7 +339,7 @@ public static class Utils
         System.Action<string> onError
     )
     {
-        UnityWebRequest request = UnityWebRequestTexture.GetTexture(url);
+        using UnityWebRequest request = UnityWebRequestTexture.GetTexture(url);
         yield return request.SendWebRequest();
         if (request.result == UnityWebRequest.Result.Success)
         {

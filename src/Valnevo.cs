@@ -68,6 +68,8 @@ public class Valnevo : EditorWindow
     public void ClearState()
     {
         state = new ValnevoState();
+        // NavigateTo copies the current page's state back, so that page is given the cleared one.
+        if (currentPage != null) currentPage.state = state;
     }
 
     /// <summary>

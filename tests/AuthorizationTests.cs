@@ -25,6 +25,9 @@ public class AuthorizationTests
         authorization.StoreTokenExpiry("2099-01-01T00:00:00Z");
         Assert.NotEqual("token-1", PlayerPrefs.GetString("Valnevo_AccessToken"));
         Assert.Equal("token-1", authorization.GetStoredAccessToken());
+
+        authorization.StoreTokenExpiry("3600");
+        Assert.Equal("token-1", authorization.GetStoredAccessToken());
     }
 
     [Fact]

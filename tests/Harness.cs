@@ -104,7 +104,7 @@ public sealed class Session : IDisposable
     public string CostAfter(Action change)
     {
         change();
-        Wait(0.5);
+        Wait(1);
         return Cost();
     }
 

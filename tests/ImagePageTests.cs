@@ -62,9 +62,12 @@ public class ImagePageTests
         Assert.DoesNotContain("Imagen 4", s.Field<DropdownField>("Image Model").choices);
         s.Field<TextField>("Prompt").value = "with a red sail";
 
-        s.Click("Edit");
         var state = s.window.currentPage.state;
-        s.Pump(() => state.CachedImageId != first && state.CachedImageUrl?.Length > 0);
+        string firstUrl = state.CachedImageUrl;
+        s.Click("Edit");
+        s.Pump(() => state.CachedImageId != first);
+        Assert.NotEqual(firstUrl, state.CachedImageUrl);
+        s.Pump(() => state.CachedImageUrl?.Length > 0);
         var images = s.Api("GET", $"/api/project/{project}/images");
         Assert.Equal(first, (string)images["chats"].AsArray().Last()["parent_image_id"]);
 
@@ -118,5 +121,7 @@ public class ImagePageTests
         s.Click(s.All<Button>().First(b => b.ClassListContains("icon-button") && b.parent.Children().Any(c => c is Button { text: "Rename" })));
         s.Pump(() => s.window.currentPage is ShowcasePage);
         Assert.Empty(s.Api("GET", "/api/user/projects")["projects"].AsArray());
+        s.Click("Image");
+        Assert.Null(s.window.currentPage.state.CachedProjectId);
     }
 }

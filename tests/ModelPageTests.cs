@@ -19,9 +19,12 @@ public class ModelPageTests
         return MathF.Round(v.magnitude, 1);
     }
 
-    static Session ModelPage(Session s, string name, out string mesh)
+    static Session ModelPage(Session s, string name, out string mesh, string texture = null)
     {
-        (_, mesh) = s.MeshProject(name);
+        string project;
+        (project, mesh) = s.MeshProject(name);
+        if (texture != null)
+            s.Finish((string)s.Api("POST", $"/api/mesh/{project}/texture", new RequestCreateTexture { project_id = project, mesh_id = mesh, prompt = texture, texture_quality = "normal" })["job_ids"][0]);
         s.Open();
         s.OpenProject(name);
         s.Pump(() => Preview(s).Contains("mesh '"));
@@ -116,6 +119,49 @@ public class ModelPageTests
         s.Pump(() => Preview(s).Contains("mesh '") && !Preview(s).Contains("material 'texture'"));
         s.Click("Textured: No");
         s.Pump(() => Preview(s).Contains("material 'texture'"));
+    }
+
+    [Theory]
+    [InlineData("Create", "Generate Mesh")]
+    [InlineData("Edit", "Regenerate Mesh")]
+    public void ANewMeshOfATexturedModel_IsShownWithoutTheOldTexture(string tab, string button)
+    {
+        using var s = ModelPage(new Session(), "a red chair", out _, "oak wood");
+        Assert.Contains("material 'texture'", Preview(s));
+        s.Click(tab);
+        if (tab == "Create") s.Field<DropdownField>("Mesh Quality").value = "High";
+        else s.Field<SliderInt>("Mesh Resolution").value = 3;
+        s.Click(button);
+        s.Pump(() => Preview(s).Contains("1280 triangles"), 60);
+        s.Wait(2);
+        Assert.Contains("1280 triangles", Preview(s));
+        Assert.DoesNotContain("material 'texture'", Preview(s));
+    }
+
+    [Fact]
+    public void WithoutAModel_PreviewTakesTheMouse_EditTabWaits_GeneratingAndExportFailCleanly()
+    {
+        using var s = new Session();
+        s.Open();
+        s.Click("Model");
+        s.Pump(() => s.log.Any(l => l.StartsWith("Download failed")));
+        var preview = s.root.Q<MeshPreview>();
+        preview.SendEvent(new WheelEvent { delta = new Vector3(0, 3, 0) });
+        preview.SendEvent(new MouseDownEvent { button = 0, mousePosition = new Vector2(0, 0) });
+        preview.SendEvent(new MouseMoveEvent { mousePosition = new Vector2(30, 10) });
+        s.Click("Edit");
+
+        s.Click("Texture");
+        s.Click("Generate Texture");
+        s.Pump(() => s.Has("Failed to generate texture"));
+        s.Click("Create");
+        s.Click("Generate Mesh");
+        s.Pump(() => s.Has("Failed to generate mesh"));
+        s.Click("Export");
+        s.Click("Export GLB");
+        s.Pump(() => !s.Has("Export GLB") && s.log.Contains("Download asset failed: Download asset failed"));
+        s.Wait(2.5);
+        Assert.DoesNotContain(s.log, l => l.Contains("Exception"));
     }
 
     [Fact]

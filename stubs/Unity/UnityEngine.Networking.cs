@@ -21,7 +21,7 @@ namespace UnityEngine.Networking
     public class DownloadHandler
     {
         public byte[] data { get; internal set; }
-        public string text => data == null ? null : Encoding.UTF8.GetString(data);
+        public virtual string text => data == null ? null : Encoding.UTF8.GetString(data);
         internal virtual void Receive(byte[] body) => data = body;
     }
 
@@ -32,6 +32,8 @@ namespace UnityEngine.Networking
     {
         readonly string path;
         public DownloadHandlerFile(string path) { this.path = path; }
+        /// <summary>As in Unity, a file handler keeps no body to read as text.</summary>
+        public override string text => throw new NotSupportedException("Raw data access is not supported");
 
         internal override void Receive(byte[] body)
         {
