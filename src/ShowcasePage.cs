@@ -180,7 +180,7 @@ public class ShowcasePage : IValnevoPage
             );
         }
 
-        // A tab switched meanwhile has started its own list, which this page does not belong to.
+        // A tab switched meanwhile has started its own list, which these items do not belong to.
         if (tab != currentTab)
         {
             isLoadingMore = false;
