@@ -30,8 +30,8 @@ public class Components
 		header.Add(nav);
 
 		Button showcaseButton = new Button() { };
-		Button tab1Button = new Button() { };
-		Button tab2Button = new Button() { };
+		Button imageButton = new Button() { };
+		Button modelButton = new Button() { };
 
 		showcaseButton.AddToClassList("nav-button");
 		// Buttons are created fresh each call, so the RemoveFromClassList calls below have nothing
@@ -39,39 +39,39 @@ public class Components
 		if (window.currentPage is ShowcasePage)
 		{
 			showcaseButton.AddToClassList("nav-tab-selected");
-			tab1Button.RemoveFromClassList("nav-tab-selected");
-			tab2Button.RemoveFromClassList("nav-tab-selected");
+			imageButton.RemoveFromClassList("nav-tab-selected");
+			modelButton.RemoveFromClassList("nav-tab-selected");
 		}
 		showcaseButton.text = "Showcase";
 		// Each click builds a new page instance rather than reusing the current one.
 		showcaseButton.clicked += () => window.NavigateTo(new ShowcasePage());
 
-		tab1Button.AddToClassList("nav-button");
+		imageButton.AddToClassList("nav-button");
 		if (window.currentPage is CreateImagePage)
 		{
-			tab1Button.AddToClassList("nav-tab-selected");
-			tab2Button.RemoveFromClassList("nav-tab-selected");
+			imageButton.AddToClassList("nav-tab-selected");
+			modelButton.RemoveFromClassList("nav-tab-selected");
 			showcaseButton.RemoveFromClassList("nav-tab-selected");
 		}
-		tab1Button.text = "Image";
-		tab1Button.clicked += () => window.NavigateTo(new CreateImagePage());
+		imageButton.text = "Image";
+		imageButton.clicked += () => window.NavigateTo(new CreateImagePage());
 
-		tab2Button.AddToClassList("nav-button");
+		modelButton.AddToClassList("nav-button");
 		if (window.currentPage is CreateModelPage)
 		{
-			tab2Button.AddToClassList("nav-tab-selected");
-			tab1Button.RemoveFromClassList("nav-tab-selected");
+			modelButton.AddToClassList("nav-tab-selected");
+			imageButton.RemoveFromClassList("nav-tab-selected");
 			showcaseButton.RemoveFromClassList("nav-tab-selected");
 		}
-		tab2Button.text = "Model";
-		tab2Button.clicked += () => window.NavigateTo(new CreateModelPage());
+		modelButton.text = "Model";
+		modelButton.clicked += () => window.NavigateTo(new CreateModelPage());
 
 		// The refresh button is added after the three tabs so it sits at the end of the nav row.
 		Button refreshButton = BuildRefreshButton(() => window.Refresh());
 
 		nav.Add(showcaseButton);
-		nav.Add(tab1Button);
-		nav.Add(tab2Button);
+		nav.Add(imageButton);
+		nav.Add(modelButton);
 		nav.Add(refreshButton);
 	}
 
@@ -89,7 +89,7 @@ public class Components
 		VisualElement header = new VisualElement();
 		window.rootVisualElement.Add(header);
 
-		// ① Turn on horizontal layout & vertical-centering
+		// Turn on horizontal layout & vertical-centering
 		header.style.flexDirection = FlexDirection.Row;
 		header.style.alignItems     = Align.Center;
 		header.style.justifyContent = Justify.SpaceBetween;

@@ -12,7 +12,7 @@ public class Valnevo : EditorWindow
     public IValnevoPage currentPage;
 
     [MenuItem("Window/Valnevo &d")]
-    public static void ShowExample()
+    public static void ShowWindow()
     {
         var window = GetWindow<Valnevo>();
         // set window title
