@@ -34,7 +34,7 @@ public class CreateModelPage : IValnevoPage
     VisualElement creditsIndicator;
     IntegerField nMeshesField;
     DropdownField qualityInput;
-    DropdownField textureTypeInput;
+    DropdownField textureQualityInput;
     SliderInt faceCountSlider;
     Slider thicknessSlider;
     SliderInt meshQualitySlider;
@@ -148,7 +148,7 @@ public class CreateModelPage : IValnevoPage
             ));
             horizontalContainer.Add(inputImage);
 
-            var images = Components.HorizontalMeshCarousel(allMeshes, (index) =>
+            var meshCarousel = Components.HorizontalMeshCarousel(allMeshes, (index) =>
             {
                 // Clearing url and mesh first makes the polling loop show the progress bar until
                 // the chosen model loads.
@@ -159,13 +159,13 @@ public class CreateModelPage : IValnevoPage
                 state.CachedImageId = allMeshes[index].image_id;
                 ReloadModel(valnevo, root);
             });
-            horizontalContainer.Add(images);
+            horizontalContainer.Add(meshCarousel);
 
 
-            var newImage = new Button();
-            newImage.AddToClassList("button");
-            newImage.text = "Upload Image";
-            newImage.clicked += () =>
+            var uploadImageButton = new Button();
+            uploadImageButton.AddToClassList("button");
+            uploadImageButton.text = "Upload Image";
+            uploadImageButton.clicked += () =>
             {
                 var path = EditorUtility.OpenFilePanel("Select Image", "", "png,jpg,jpeg");
                 if (!string.IsNullOrEmpty(path))
@@ -186,7 +186,7 @@ public class CreateModelPage : IValnevoPage
                     }, (error) => Debug.LogError("Error uploading image: " + error)));
                 }
             };
-            optionsContainer.Add(newImage);
+            optionsContainer.Add(uploadImageButton);
 
             nMeshesField = new IntegerField("Number of Meshes", 1000);
             nMeshesField.value = 1;
@@ -284,11 +284,11 @@ public class CreateModelPage : IValnevoPage
                 meshQualityValueLabel.text = qualityLevels[meshQualitySlider.value];
                 _UpdateCostLabel();
             });
-            var row1 = new VisualElement();
-            row1.style.flexDirection = FlexDirection.Row;
-            row1.Add(meshQualitySlider);
-            row1.Add(meshQualityValueLabel);
-            optionsContainer.Add(row1);
+            var resolutionRow = new VisualElement();
+            resolutionRow.style.flexDirection = FlexDirection.Row;
+            resolutionRow.Add(meshQualitySlider);
+            resolutionRow.Add(meshQualityValueLabel);
+            optionsContainer.Add(resolutionRow);
 
             Label thinLabel = new Label("Thinner");
             thinLabel.style.marginRight = 8;
@@ -312,12 +312,12 @@ public class CreateModelPage : IValnevoPage
             thickLabel.style.marginLeft = 8;
             thickLabel.style.unityFontStyleAndWeight = FontStyle.Bold;
 
-            var row2 = new VisualElement();
-            row2.style.flexDirection = FlexDirection.Row;
-            row2.Add(thinLabel);
-            row2.Add(thicknessSlider);
-            row2.Add(thickLabel);
-            optionsContainer.Add(row2);
+            var thicknessRow = new VisualElement();
+            thicknessRow.style.flexDirection = FlexDirection.Row;
+            thicknessRow.Add(thinLabel);
+            thicknessRow.Add(thicknessSlider);
+            thicknessRow.Add(thickLabel);
+            optionsContainer.Add(thicknessRow);
 
             Label faceCountLabel = new Label("Face Count");
             faceCountLabel.style.unityFontStyleAndWeight = FontStyle.Bold;
@@ -335,18 +335,18 @@ public class CreateModelPage : IValnevoPage
             {
                 _UpdateCostLabel();
             });
-            var row3 = new VisualElement();
-            row3.style.flexDirection = FlexDirection.Row;
-            row3.Add(faceCountLabel);
-            row3.Add(faceCountSlider);
-            optionsContainer.Add(row3);
+            var faceCountRow = new VisualElement();
+            faceCountRow.style.flexDirection = FlexDirection.Row;
+            faceCountRow.Add(faceCountLabel);
+            faceCountRow.Add(faceCountSlider);
+            optionsContainer.Add(faceCountRow);
 
-            var row4 = new VisualElement();
-            row4.style.flexDirection = FlexDirection.Row;
-            row4.style.alignItems = Align.Center;
-            row4.style.justifyContent = Justify.SpaceBetween;
-            row4.style.width = Length.Percent(100);
-            optionsContainer.Add(row4);
+            var regenerateRow = new VisualElement();
+            regenerateRow.style.flexDirection = FlexDirection.Row;
+            regenerateRow.style.alignItems = Align.Center;
+            regenerateRow.style.justifyContent = Justify.SpaceBetween;
+            regenerateRow.style.width = Length.Percent(100);
+            optionsContainer.Add(regenerateRow);
             optionsContainer.style.marginLeft = 8;
             optionsContainer.style.marginRight = 8;
 
@@ -358,10 +358,10 @@ public class CreateModelPage : IValnevoPage
             {
                 EditorCoroutineUtility.StartCoroutineOwnerless(_RegenerateMesh(valnevo, root));
             };
-            row4.Add(regenerateButton);
+            regenerateRow.Add(regenerateButton);
 
             creditsIndicator = Components.CreditsIndicator();
-            row4.Add(creditsIndicator);
+            regenerateRow.Add(creditsIndicator);
 
             _UpdateCostLabel();
         }
@@ -387,13 +387,13 @@ public class CreateModelPage : IValnevoPage
             };
             optionsContainer.Add(inputImage);
 
-            textureTypeInput = new DropdownField("Texture Quality", textureQualityLevels, textureQualityLevels.IndexOf("Normal"));
-            textureTypeInput.style.width = Length.Percent(100);
-            textureTypeInput.RegisterValueChangedCallback(evt =>
+            textureQualityInput = new DropdownField("Texture Quality", textureQualityLevels, textureQualityLevels.IndexOf("Normal"));
+            textureQualityInput.style.width = Length.Percent(100);
+            textureQualityInput.RegisterValueChangedCallback(evt =>
             {
                 _UpdateCostLabel();
             });
-            optionsContainer.Add(textureTypeInput);
+            optionsContainer.Add(textureQualityInput);
 
 
             texturePromptTextField.multiline = true;
@@ -455,7 +455,7 @@ public class CreateModelPage : IValnevoPage
                 MeshAPI.CalculateTextureCost(
                     state.CachedProjectId,
                     "",
-                    textureTypeInput.value.ToLower(),
+                    textureQualityInput.value.ToLower(),
                     0,
                     (response) =>
                     {
@@ -473,9 +473,9 @@ public class CreateModelPage : IValnevoPage
         }
     }
 
-    void ToggleTextured(bool _textured)
+    void ToggleTextured(bool textured)
     {
-        if (_textured)
+        if (textured)
         {
             // isTextured changes only after a URL is found. On a missing URL, both the flag and
             // the button label stay as they were.
@@ -501,7 +501,7 @@ public class CreateModelPage : IValnevoPage
                 return;
             }
         }
-        isTextured = _textured;
+        isTextured = textured;
         toggleTexturedButton.text = "Textured: " + (isTextured ? "Yes" : "No");
         // Restarts the preview so it loads from the new url.
         preview.OnEnable();
@@ -970,7 +970,7 @@ public class CreateModelPage : IValnevoPage
             state.CachedImageId,
             state.CachedMeshId,
             texturePromptTextField.value,
-            textureTypeInput.value.ToLower(),
+            textureQualityInput.value.ToLower(),
             0,
             (texture) =>
             {
