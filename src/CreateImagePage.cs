@@ -40,22 +40,22 @@ public class CreateImagePage : IValnevoPage
         if (state.CachedImageId != null)
         {
             // check if the image is being generated
-            yield return JobAPI.GetPendingJobsForImage(state.CachedImageId, new System.Action<GetJobUpdates>((GetJobUpdates response) =>
+            yield return JobAPI.GetPendingJobsForImage(state.CachedImageId, (response) =>
             {
                 pendingJobs = response.updates;
                 // Only the first pending job drives the progress bar; any others are kept but not
                 // shown.
                 progressBar.SetJobUpdate(pendingJobs.Count > 0 ? pendingJobs[0] : null);
                 _LoadImage(valnevo, root);
-            }),
-            new System.Action<string>((string error) =>
+            },
+            (error) =>
             {
                 // unable to find job updates. 
                 Debug.LogError("Error getting pending jobs for image: " + error);
                 pendingJobs = new List<JobUpdate>();
                 progressBar.SetJobUpdate(null);
                 _LoadImage(valnevo, root);
-            }), "pending");
+            }, "pending");
         }
         else
         {
@@ -77,16 +77,16 @@ public class CreateImagePage : IValnevoPage
             // The image URL is not known yet. Fetch it, cache it in state, and call _LoadImage
             // again with it. This call carries on meanwhile with imgUrl still null, so the
             // placeholder image shows until the second pass.
-            EditorCoroutineUtility.StartCoroutineOwnerless(ImageAPI.GetImage(state.CachedImageId, new System.Action<GetImageInfo>((GetImageInfo response) =>
+            EditorCoroutineUtility.StartCoroutineOwnerless(ImageAPI.GetImage(state.CachedImageId, (response) =>
             {
                 state.CachedImageUrl = response.url;
                 imgUrl = response.url;
                 _LoadImage(valnevo, root);
-            }),
-            new System.Action<string>((string error) =>
+            },
+            (error) =>
             {
                 Debug.LogError("Error loading image.");
-            })));
+            }));
         }
 
         if (uploadImageClicked != null)
@@ -160,16 +160,16 @@ public class CreateImagePage : IValnevoPage
         {
             progressBar.SetJobUpdate(null);
         }
-        EditorCoroutineUtility.StartCoroutineOwnerless(Utils.LoadImage(imgUrl, new System.Action<Texture2D>((Texture2D tex) =>
+        EditorCoroutineUtility.StartCoroutineOwnerless(Utils.LoadImage(imgUrl, (tex) =>
         {
             texturedImage.image = tex;
             progressBar.style.display = pendingJobs.Count > 0 ? DisplayStyle.Flex : DisplayStyle.None;
             texturedImage.style.display = pendingJobs.Count > 0 ? DisplayStyle.None : DisplayStyle.Flex;
-        }),
-        new System.Action<string>((string error) =>
+        },
+        (error) =>
         {
             Debug.LogError("Error loading image.");
-        })));
+        }));
     }
 
     private void _LoadImageEdits(Valnevo valnevo, VisualElement root)
@@ -210,15 +210,15 @@ public class CreateImagePage : IValnevoPage
             parentChatImageButton.AddToClassList("chat-image");
             parentChatImageButton.AddToClassList("chat-image--user");
             UnityEngine.UIElements.Image parentChatImage = new UnityEngine.UIElements.Image();
-            EditorCoroutineUtility.StartCoroutineOwnerless(Utils.LoadImage(chat.parent_image_url, new System.Action<Texture2D>((Texture2D tex) =>
+            EditorCoroutineUtility.StartCoroutineOwnerless(Utils.LoadImage(chat.parent_image_url, (tex) =>
             {
                 parentChatImage.image = tex;
-            }),
-            new System.Action<string>((string error) =>
+            },
+            (error) =>
             {
                 Debug.LogError("Error loading image.");
                 parentChatImage.image = null;
-            })));
+            }));
             parentChatImageButton.Add(parentChatImage);
 
             VisualElement userRow = new VisualElement();
@@ -268,14 +268,14 @@ public class CreateImagePage : IValnevoPage
             systemChatImageButton.AddToClassList("chat-image");
             systemChatImageButton.AddToClassList("chat-image--system");
             UnityEngine.UIElements.Image generatedImage = new UnityEngine.UIElements.Image();
-            EditorCoroutineUtility.StartCoroutineOwnerless(Utils.LoadImage(chat.image_url, new System.Action<Texture2D>((Texture2D tex) =>
+            EditorCoroutineUtility.StartCoroutineOwnerless(Utils.LoadImage(chat.image_url, (tex) =>
             {
                 generatedImage.image = tex;
-            }),
-            new System.Action<string>((string error) =>
+            },
+            (error) =>
             {
                 Debug.LogError("Error loading image.");
-            })));
+            }));
             systemChatImageButton.Add(generatedImage);
             VisualElement systemRow = new VisualElement();
             systemRow.AddToClassList("chat-element");
@@ -417,14 +417,14 @@ public class CreateImagePage : IValnevoPage
             imageModelMapping[imageModelInput.value],
             imageQualityInput.value,
             styleImagePreview.image != null,
-            new System.Action<int>((int cost) =>
+            (cost) =>
             {
                 Components.UpdateCreditsIndicator(creditsIndicator, cost);
-            }),
-            new System.Action<string>((string error) =>
+            },
+            (error) =>
             {
                 Debug.LogError("Error calculating image cost.");
-            })));
+            }));
     }
 
     private bool isEditingImage()
@@ -448,20 +448,20 @@ public class CreateImagePage : IValnevoPage
         // The project header, with renaming, is shown only for an existing project.
         if (state.CachedProjectId != null && state.CachedProjectId.Length > 0)
         {
-            Components.ProjectHeader(valnevo, state.CachedProjectName, state.CachedProjectId, new System.Action<string>((string newName) =>
+            Components.ProjectHeader(valnevo, state.CachedProjectName, state.CachedProjectId, (newName) =>
             {
                 // Rename project
-                EditorCoroutineUtility.StartCoroutineOwnerless(ProjectAPI.RenameProject(state.CachedProjectId, newName, new System.Action<string>((string response) =>
+                EditorCoroutineUtility.StartCoroutineOwnerless(ProjectAPI.RenameProject(state.CachedProjectId, newName, (response) =>
                 {
                     state.CachedProjectName = newName;
                     // The page is opened again after renaming so the header shows the new name.
                     valnevo.NavigateTo(new CreateImagePage());
 
-                }), new System.Action<string>((string error) =>
+                }, (error) =>
                 {
                     Debug.LogError("Error renaming project.");
-                })));
-            }));
+                }));
+            });
         }
 
         progressBar.style.width = Length.Percent(100);
@@ -487,15 +487,15 @@ public class CreateImagePage : IValnevoPage
         root.Add(imageEditsContainer);
         // The history request runs even when no project id is cached; its result fills the edits
         // list.
-        EditorCoroutineUtility.StartCoroutineOwnerless(ImageAPI.GetImagesFromProject(state.CachedProjectId, new System.Action<WSImageEditsResponse>((WSImageEditsResponse response) =>
+        EditorCoroutineUtility.StartCoroutineOwnerless(ImageAPI.GetImagesFromProject(state.CachedProjectId, (response) =>
         {
             imageEditsResponse = response;
             _LoadImageEdits(valnevo, root);
-        }),
-        new System.Action<string>((string error) =>
+        },
+        (error) =>
         {
             Debug.LogError("Error getting images from project.");
-        })));
+        }));
 
         // Image options header
         VisualElement accordionBottomNest = new VisualElement();
@@ -523,7 +523,7 @@ public class CreateImagePage : IValnevoPage
     {
         // On success, the new image becomes the cached image of a new project, and the view,
         // options and history reload from that state.
-        yield return ImageAPI.UploadImage(texturedImage.image as Texture2D, _uploadedMime, new System.Action<GetImageInfo>((GetImageInfo response) =>
+        yield return ImageAPI.UploadImage(texturedImage.image as Texture2D, _uploadedMime, (response) =>
             {
                 state.CachedImageId = response.id;
                 state.CachedImageUrl = response.url;
@@ -531,20 +531,20 @@ public class CreateImagePage : IValnevoPage
                 state.CachedProjectName = response.project_name;
                 _LoadImage(valnevo, root);
                 _LoadImageOptions(valnevo, root);
-                EditorCoroutineUtility.StartCoroutineOwnerless(ImageAPI.GetImagesFromProject(state.CachedProjectId, new System.Action<WSImageEditsResponse>((WSImageEditsResponse e) =>
+                EditorCoroutineUtility.StartCoroutineOwnerless(ImageAPI.GetImagesFromProject(state.CachedProjectId, (e) =>
                 {
                     imageEditsResponse = e;
                     _LoadImageEdits(valnevo, root);
-                }),
-                new System.Action<string>((string error) =>
+                },
+                (error) =>
                 {
                     Debug.LogError("Error getting images from project.");
-                })));
-            }),
-            new System.Action<string>((string error) =>
+                }));
+            },
+            (error) =>
             {
                 Debug.LogError("Error uploading image.");
-            }));
+            });
     }
 
     private IEnumerator GenerateImage(Valnevo valnevo, VisualElement root)
@@ -554,14 +554,14 @@ public class CreateImagePage : IValnevoPage
         // upload callback never supplied a URL, generation does not start.
         if (styleImagePreview.image != null)
         {
-            yield return ImageAPI.UploadToS3(styleImagePreview.image as Texture2D, _styleImageMime, new System.Action<RequestUploadImage>((RequestUploadImage response) =>
+            yield return ImageAPI.UploadToS3(styleImagePreview.image as Texture2D, _styleImageMime, (response) =>
                 {
                     styleImageStorageUrl = response.presigned_url;
-                }),
-                new System.Action<string>((string error) =>
+                },
+                (error) =>
                 {
                     Debug.LogError("Error uploading style image.");
-                }));
+                });
             // The style upload failed, so generation stops and the bar shows the failure.
             if (styleImageStorageUrl == null)
             {
@@ -583,7 +583,7 @@ public class CreateImagePage : IValnevoPage
         _LoadImage(valnevo, root);
         // Two success shapes are handled. A ResponseNewImage appends a local history entry that
         // has no image URL yet. A GetImageInfo reloads the whole history from the project.
-        yield return ImageAPI.GenerateImage(promptTextField.value, imageModelMapping[imageModelInput.value], imageQualityInput.value, texturedImage.image, new System.Action<ResponseNewImage>((ResponseNewImage imageResponse) =>
+        yield return ImageAPI.GenerateImage(promptTextField.value, imageModelMapping[imageModelInput.value], imageQualityInput.value, texturedImage.image, (imageResponse) =>
             {
                 imageEditsResponse?.chats.Add(new ItemImagePromptChat
                 {
@@ -603,30 +603,30 @@ public class CreateImagePage : IValnevoPage
                 state.CachedProjectId = imageResponse.project_id;
                 state.CachedImageId = imageResponse.image_id;
                 EditorCoroutineUtility.StartCoroutineOwnerless(checkForPendingJobs(valnevo, root));
-            }),
-            new System.Action<GetImageInfo>((GetImageInfo imageResponse) =>
+            },
+            (imageResponse) =>
             {
                 state.CachedProjectId = imageResponse.project_id;
                 state.CachedProjectName = imageResponse.project_name;
                 state.CachedImageId = imageResponse.id;
                 state.CachedImageUrl = imageResponse.url;
                 _LoadImageOptions(valnevo, root);
-                EditorCoroutineUtility.StartCoroutineOwnerless(ImageAPI.GetImagesFromProject(state.CachedProjectId, new System.Action<WSImageEditsResponse>((WSImageEditsResponse response) =>
+                EditorCoroutineUtility.StartCoroutineOwnerless(ImageAPI.GetImagesFromProject(state.CachedProjectId, (response) =>
                 {
                     imageEditsResponse = response;
                     _LoadImageEdits(valnevo, root);
-                }),
-                new System.Action<string>((string error) =>
+                },
+                (error) =>
                 {
                     Debug.LogError("Error getting images from project.");
-                })));
+                }));
                 EditorCoroutineUtility.StartCoroutineOwnerless(checkForPendingJobs(valnevo, root));
-            }),
-            new System.Action<string>((string error) =>
+            },
+            (error) =>
             {
                 Debug.LogError("Error generating image.");
                 progressBar.SwitchToFailed("Failed to generate image");
-            }),
+            },
             styleImageStorageUrl);
     }
 
@@ -635,7 +635,7 @@ public class CreateImagePage : IValnevoPage
         // Edits need both ids; this matches isEditingImage.
         if (state.CachedImageId != null && state.CachedProjectId != null)
         {
-            yield return ImageAPI.EditImage(state.CachedProjectId, imageModelMapping[imageModelInput.value], imageQualityInput.value, state.CachedImageId, promptTextField.value, new System.Action<ResponseNewImage>((ResponseNewImage imageResponse) =>
+            yield return ImageAPI.EditImage(state.CachedProjectId, imageModelMapping[imageModelInput.value], imageQualityInput.value, state.CachedImageId, promptTextField.value, (imageResponse) =>
                 {
                     imageEditsResponse?.chats.Add(new ItemImagePromptChat
                     {
@@ -658,30 +658,30 @@ public class CreateImagePage : IValnevoPage
                     _LoadImageOptions(valnevo, root);
                     _LoadImageEdits(valnevo, root);
                     EditorCoroutineUtility.StartCoroutineOwnerless(checkForPendingJobs(valnevo, root));
-                }),
-                new System.Action<GetImageInfo>((GetImageInfo imageResponse) =>
+                },
+                (imageResponse) =>
                 {
                     state.CachedProjectId = imageResponse.project_id;
                     state.CachedProjectName = imageResponse.project_name;
                     state.CachedImageId = imageResponse.id;
                     state.CachedImageUrl = imageResponse.url;
                     _LoadImageOptions(valnevo, root);
-                    EditorCoroutineUtility.StartCoroutineOwnerless(ImageAPI.GetImagesFromProject(state.CachedProjectId, new System.Action<WSImageEditsResponse>((WSImageEditsResponse response) =>
+                    EditorCoroutineUtility.StartCoroutineOwnerless(ImageAPI.GetImagesFromProject(state.CachedProjectId, (response) =>
                     {
                         imageEditsResponse = response;
                         _LoadImageEdits(valnevo, root);
-                    }),
-                    new System.Action<string>((string error) =>
+                    },
+                    (error) =>
                     {
                         Debug.LogError("Error getting images from project.");
-                    })));
+                    }));
                     EditorCoroutineUtility.StartCoroutineOwnerless(checkForPendingJobs(valnevo, root));
-                }),
-                new System.Action<string>((string error) =>
+                },
+                (error) =>
                 {
                     Debug.LogError("Error editing image.");
                     progressBar.SwitchToFailed("Failed to edit image");
-                }));
+                });
         }
         else
         {
