@@ -9,7 +9,7 @@ using UnityEngine.UIElements;
 
 public class CreateImagePage : IValnevoPage
 {
-    private UnityEngine.UIElements.Image texturedImage = new UnityEngine.UIElements.Image();
+    private Image texturedImage = new Image();
     private Button uploadImageButton = new Button();
     private System.Action uploadImageClicked;
     private byte[] _uploadedBytes;
@@ -24,7 +24,7 @@ public class CreateImagePage : IValnevoPage
     private Dictionary<string, string> imageModelMapping = new Dictionary<string, string> { { "GPT 4o", "gpt4o" }, { "Imagen 4", "imagen4" }, { "Flux Kontext", "fluxkontext" } };
     private List<string> imageModels = new List<string> { "GPT 4o", "Imagen 4", "Flux Kontext" };
     private List<string> imageQualities = new List<string> { "Low", "Medium", "High" };
-    private UnityEngine.UIElements.Image styleImagePreview = new UnityEngine.UIElements.Image();
+    private Image styleImagePreview = new Image();
     private string _styleImageMime = "image/png";
     // Image options
     private DropdownField imageModelInput;
@@ -209,7 +209,7 @@ public class CreateImagePage : IValnevoPage
             parentChatImageButton.style.left = -46;
             parentChatImageButton.AddToClassList("chat-image");
             parentChatImageButton.AddToClassList("chat-image--user");
-            UnityEngine.UIElements.Image parentChatImage = new UnityEngine.UIElements.Image();
+            Image parentChatImage = new Image();
             EditorCoroutineUtility.StartCoroutineOwnerless(Utils.LoadImage(chat.parent_image_url, (tex) =>
             {
                 parentChatImage.image = tex;
@@ -267,7 +267,7 @@ public class CreateImagePage : IValnevoPage
             systemChatImageButton.style.height = 128;
             systemChatImageButton.AddToClassList("chat-image");
             systemChatImageButton.AddToClassList("chat-image--system");
-            UnityEngine.UIElements.Image generatedImage = new UnityEngine.UIElements.Image();
+            Image generatedImage = new Image();
             EditorCoroutineUtility.StartCoroutineOwnerless(Utils.LoadImage(chat.image_url, (tex) =>
             {
                 generatedImage.image = tex;
@@ -363,9 +363,9 @@ public class CreateImagePage : IValnevoPage
         string basePath = "Assets/Generated Assets";
         // The save folder under Assets is created when missing, so later writes have a place to
         // go.
-        if (!System.IO.Directory.Exists(basePath))
+        if (!Directory.Exists(basePath))
         {
-            System.IO.Directory.CreateDirectory(basePath);
+            Directory.CreateDirectory(basePath);
         }
 
         VisualElement accordionBottom = new VisualElement();
