@@ -54,7 +54,7 @@ public class CurvedLLine : VisualElement
         // the center‐left of the curve
         Vector2 c1  = new Vector2(
             r.xMin,
-            r.yMax - 10f / 1
+            r.yMax - 10f
         );
         // control‐point: bottom-left straight-down, for vertical tangent at end
         Vector2 c2  = new Vector2(
@@ -63,7 +63,7 @@ public class CurvedLLine : VisualElement
         );
         // end point: just before the bottom-right corner
         Vector2 end = new Vector2(
-            r.xMax - 10f /1, 
+            r.xMax - 10f,
             r.yMax + Thickness / 2
         );
 		// line the rest of the way to the corner

@@ -76,7 +76,7 @@ public class MeshPreview : IMGUIContainer
 		// 3) Instantiate the first mesh as a Unity Mesh
 		var meshes = gltf.GetMeshes();   // array of Unity Mesh assets
 		// Only the first mesh is shown; a file with no meshes makes this index throw.
-		this.mesh  = meshes[0];
+		mesh = meshes[0];
 		if (gltf.MaterialCount > 0)
 		{
 			mat = gltf.GetMaterial(0);
@@ -146,7 +146,7 @@ public class MeshPreview : IMGUIContainer
 		orbitAngles.x += delta.x * orbitSpeed;
 		// Vertical drag is inverted and pitch is capped at ±80° so the camera never flips over the
 		// poles.
-		orbitAngles.y = Mathf.Clamp(orbitAngles.y + -1f * delta.y * orbitSpeed, -80f, 80f);
+		orbitAngles.y = Mathf.Clamp(orbitAngles.y - delta.y * orbitSpeed, -80f, 80f);
 		var rot = Quaternion.Euler(orbitAngles.y, orbitAngles.x, 0);
 		var camPos = pivot - rot * Vector3.back * distance;
 		if (previewUtility == null) return;
