@@ -89,7 +89,7 @@ public class ShowcasePage : IValnevoPage
                         showcaseContainer.Clear();
                         assets = new List<AssetDisplay>(response.projects);
                         _DisplayAssets(valnevo);
-                        assetsOffset += (response.projects).Length;
+                        assetsOffset += response.projects.Length;
                     },
                     16,
                     0
@@ -213,7 +213,7 @@ public class ShowcasePage : IValnevoPage
             
             // Projects still in the image state open the image editor. Everything else opens the
             // model editor.
-            if(asset is UserProject && ((asset as UserProject).current_state == "image"))
+            if(asset is UserProject project && project.current_state == "image")
             {
                 EditorCoroutineUtility.StartCoroutineOwnerless(
                     ImageAPI.GetImagesFromProject(
@@ -290,7 +290,7 @@ public class ShowcasePage : IValnevoPage
         } else if(asset.mesh_image_url != "")
         {
             request = UnityWebRequestTexture.GetTexture(asset.mesh_image_url);
-        } else if(asset is UserProject && (asset as UserProject).current_state == "image")
+        } else if(asset is UserProject project && project.current_state == "image")
         {
             EditorCoroutineUtility.StartCoroutineOwnerless(
                 Utils.LoadImage(
