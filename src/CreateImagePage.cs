@@ -9,7 +9,7 @@ using UnityEngine.UIElements;
 
 public class CreateImagePage : IValnevoPage
 {
-    private Image texturedImage = new Image();
+    private Image currentImage = new Image();
     private Button uploadImageButton = new Button();
     private System.Action uploadImageClicked;
     private byte[] _uploadedBytes;
@@ -120,8 +120,8 @@ public class CreateImagePage : IValnevoPage
                     // the decoded image.
                     Texture2D tex = new Texture2D(2, 2);
                     tex.LoadImage(_uploadedBytes);
-                    texturedImage.image = tex;
-                    // The upload reads the texture now shown in texturedImage, so this must come
+                    currentImage.image = tex;
+                    // The upload reads the texture now shown in currentImage, so this must come
                     // after the assignment above.
                     EditorCoroutineUtility.StartCoroutineOwnerless(UploadImage(valnevo, root));
                 }
@@ -154,7 +154,7 @@ public class CreateImagePage : IValnevoPage
         {
             progressBar.SetJobUpdate(pendingJobs[0]);
             progressBar.style.display = DisplayStyle.Flex;
-            texturedImage.style.display = DisplayStyle.None;
+            currentImage.style.display = DisplayStyle.None;
         }
         else
         {
@@ -162,9 +162,9 @@ public class CreateImagePage : IValnevoPage
         }
         EditorCoroutineUtility.StartCoroutineOwnerless(Utils.LoadImage(imgUrl, (tex) =>
         {
-            texturedImage.image = tex;
+            currentImage.image = tex;
             progressBar.style.display = pendingJobs.Count > 0 ? DisplayStyle.Flex : DisplayStyle.None;
-            texturedImage.style.display = pendingJobs.Count > 0 ? DisplayStyle.None : DisplayStyle.Flex;
+            currentImage.style.display = pendingJobs.Count > 0 ? DisplayStyle.None : DisplayStyle.Flex;
         },
         (error) =>
         {
@@ -470,10 +470,10 @@ public class CreateImagePage : IValnevoPage
         progressBar.style.marginRight = 8;
         root.Add(progressBar);
         // Image display
-        texturedImage.AddToClassList("centered-image");
-        texturedImage.style.height = Length.Percent(35);
-        texturedImage.style.width = Length.Percent(100);
-        root.Add(texturedImage);
+        currentImage.AddToClassList("centered-image");
+        currentImage.style.height = Length.Percent(35);
+        currentImage.style.width = Length.Percent(100);
+        root.Add(currentImage);
         _LoadImage(valnevo, root);
         // Upload button
 
@@ -523,7 +523,7 @@ public class CreateImagePage : IValnevoPage
     {
         // On success, the new image becomes the cached image of a new project, and the view,
         // options and history reload from that state.
-        yield return ImageAPI.UploadImage(texturedImage.image as Texture2D, _uploadedMime, (response) =>
+        yield return ImageAPI.UploadImage(currentImage.image as Texture2D, _uploadedMime, (response) =>
             {
                 state.CachedImageId = response.id;
                 state.CachedImageUrl = response.url;
@@ -583,7 +583,7 @@ public class CreateImagePage : IValnevoPage
         _LoadImage(valnevo, root);
         // Two success shapes are handled. A ResponseNewImage appends a local history entry that
         // has no image URL yet. A GetImageInfo reloads the whole history from the project.
-        yield return ImageAPI.GenerateImage(promptTextField.value, imageModelMapping[imageModelInput.value], imageQualityInput.value, texturedImage.image, (imageResponse) =>
+        yield return ImageAPI.GenerateImage(promptTextField.value, imageModelMapping[imageModelInput.value], imageQualityInput.value, currentImage.image, (imageResponse) =>
             {
                 imageEditsResponse?.chats.Add(new ItemImagePromptChat
                 {
