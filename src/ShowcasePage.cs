@@ -121,12 +121,11 @@ public class ShowcasePage : IValnevoPage
         // A new scroll callback is registered on each call, so every tab switch adds another
         // listener. The isLoadingMore flag stops those listeners from starting overlapping page
         // loads.
-        scrollView.verticalScroller.RegisterCallback<ChangeEvent<float>>((ChangeEvent<float> e) =>
+        scrollView.verticalScroller.RegisterCallback<ChangeEvent<float>>(e =>
         {
-            float newValue = e.newValue;
             // Loads the next page when the view is within 10 px of the bottom. For example,
             // content 900 and view 400 trigger once the scroll value is past 490.
-            if ((scrollView.contentContainer.layout.height - scrollView.layout.height - newValue < 10) && hasMoreAssets && !isLoadingMore)
+            if ((scrollView.contentContainer.layout.height - scrollView.layout.height - e.newValue < 10) && hasMoreAssets && !isLoadingMore)
             {
                 isLoadingMore = true;
                 EditorCoroutineUtility.StartCoroutineOwnerless(GetMoreAssets(valnevo));
